@@ -27,14 +27,14 @@ namespace Melreza.Internal.Build
             long oldLength = -1;
             long currentLength = 0;
 
-            while (oldLength != currentLength)
+            while (oldLength != currentLength || currentLength < 0)
             {
                 Thread.Sleep(Interval);
                 oldLength = currentLength;
 
                 if (!File.Exists(filePath))
                 {
-                    currentLength = 0;
+                    currentLength = -1;
                 }
                 else
                 {
