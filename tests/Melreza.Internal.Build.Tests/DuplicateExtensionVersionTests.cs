@@ -21,7 +21,7 @@ namespace Melreza.Internal.Build.Tests
             _host = ExtensionVersionDuplicatorService.Open(_address, _store);
         }
 
-        public void Dispose() => _host.Close();
+        public void Dispose() => _host.Abort();
 
         static string FreeAddress()
         {
