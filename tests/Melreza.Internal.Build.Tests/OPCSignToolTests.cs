@@ -15,15 +15,11 @@ namespace Melreza.Internal.Build.Tests
     {
         readonly X509Certificate2 _certificate;
         readonly BuildEngine _engine = new BuildEngine();
-        readonly string _package;
+        readonly string _package = PackageAndWaitTests.BuildPackage();
 
         public OPCSignToolTests(SigningCertificate signing)
         {
             _certificate = signing.Certificate;
-            var folder = BuildEngine.TempFolder();
-            File.WriteAllText(Path.Combine(folder, "x.nuspec"), "<package />");
-            new NuGetPackageBuilder { BuildEngine = _engine, NuSpecFileName = new TaskItem(Path.Combine(folder, "x.nuspec")), DestinationFolder = new TaskItem(folder) }.Execute();
-            _package = Path.Combine(folder, "Melreza.Webstore.Client.nupkg");
         }
 
         bool Sign(string package, string thumbprint) =>

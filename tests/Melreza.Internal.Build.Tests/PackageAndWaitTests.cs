@@ -9,16 +9,18 @@ namespace Melreza.Internal.Build.Tests
 {
     public class PackageAndWaitTests
     {
+        public static string BuildPackage()
+        {
+            var folder = BuildEngine.TempFolder();
+            File.WriteAllText(Path.Combine(folder, "x.nuspec"), "<package />");
+            Assert.True(new NuGetPackageBuilder { BuildEngine = new BuildEngine(), NuSpecFileName = new TaskItem(Path.Combine(folder, "x.nuspec")), DestinationFolder = new TaskItem(folder) }.Execute());
+            return Path.Combine(folder, "Melreza.Webstore.Client.nupkg");
+        }
+
         [Fact]
         public void NuGetPackageBuilderWritesTheNuSpecAsTheManifestPart()
         {
-            var folder = BuildEngine.TempFolder();
-            var nuspec = Path.Combine(folder, "x.nuspec");
-            File.WriteAllText(nuspec, "<package />");
-
-            Assert.True(new NuGetPackageBuilder { BuildEngine = new BuildEngine(), NuSpecFileName = new TaskItem(nuspec), DestinationFolder = new TaskItem(folder) }.Execute());
-
-            using (var package = Package.Open(Path.Combine(folder, "Melreza.Webstore.Client.nupkg"), FileMode.Open, FileAccess.Read))
+            using (var package = Package.Open(BuildPackage(), FileMode.Open, FileAccess.Read))
             {
                 var manifest = package.GetRelationshipsByType("http://schemas.microsoft.com/packaging/2010/07/manifest").Single();
                 Assert.Equal("/melreza.webstore.client.nuspec", manifest.TargetUri.ToString());
