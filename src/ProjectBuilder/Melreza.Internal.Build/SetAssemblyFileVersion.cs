@@ -37,7 +37,7 @@ namespace Melreza.Internal.Build
             string data = File.ReadAllText(filename);
 
             Match match = findReg.Match(data);
-            if (match.Success == true)
+            if (match.Success)
             {
                 FileInfo info = new FileInfo(filename);
                 if (Version == null && DateTime.Now - info.LastWriteTime < _newBuildInterval)
